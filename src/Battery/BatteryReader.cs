@@ -39,12 +39,10 @@ public static partial class BatteryReader
 
     // Second path segment ending in a 12-digit address, either on its own
     // or after an underscore.
-    [GeneratedRegex(@"(?:^|_)([0-9A-F]{12})$", RegexOptions.IgnoreCase)]
-    private static partial Regex SegmentEndsWithAddress();
+    private static Regex SegmentEndsWithAddress() => new(@"(?:^|_)([0-9A-F]{12})$", RegexOptions.IgnoreCase);
 
     // Last path segment ending in "&<ADDR>", optionally followed by "_C<hex>".
-    [GeneratedRegex(@"&([0-9A-F]{12})(?:_C[0-9A-F]+)?$", RegexOptions.IgnoreCase)]
-    private static partial Regex InstanceEndsWithAddress();
+    private static Regex InstanceEndsWithAddress() => new(@"&([0-9A-F]{12})(?:_C[0-9A-F]+)?$", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Yields 12 upper-case hex digits or null, and rejects ids with fewer than three

@@ -154,7 +154,7 @@ internal static class AulaReader
 
             // Accept a reply with a nonzero payload that either checksums or has
             // the empty-reply shape.
-            int zeros = System.MemoryExtensions.IndexOfAnyExcept(reply.AsSpan(4, 15), (byte)0);
+            int zeros = reply.AsSpan(4, 15).IndexOfAnyExcept((byte)0);
             bool checksummed = reply[19] == Sum(reply), empty = reply[19] == 0 && reply[2] == 1 && reply[3] == 0;
             // An all-zero payload is rejected even when its checksum matches, and reading
             // continues.

@@ -13,9 +13,8 @@ using Microsoft.Win32.SafeHandles;
 
 namespace BlueBat.Hid;
 
-/* P/Invoke over hid.dll/kernel32/cfgmgr32 via the LibraryImport source generator.
-   LibraryImport hands us safe-handle wrappers directly, so CreateFile's
-   invalid-handle failure is checkable. */
+/* P/Invoke over hid.dll/kernel32/cfgmgr32. The marshaller hands us safe-handle
+   wrappers directly, so CreateFile's invalid-handle failure is checkable. */
 internal sealed partial class HidDevice : IDisposable
 {
     private readonly SafeFileHandle _handle;
@@ -26,10 +25,10 @@ internal sealed partial class HidDevice : IDisposable
     {
         _handle = handle;
         Info = info;
-        // A buffer size of 0 leaves the stream unbuffered, so each Write or Read is a single
+        // A buffer size of 1 leaves the stream unbuffered, so each Write or Read is a single
         // report transfer. isAsync is true to match the FILE_FLAG_OVERLAPPED that TryOpen opens
         // the handle with.
-        _stream = new FileStream(handle, FileAccess.ReadWrite, 0, isAsync: true);
+        _stream = new FileStream(handle, FileAccess.ReadWrite, 1, isAsync: true);
     }
 
     /* ---- discovery (class GUID, cfgmgr32) ---------------------------- */
@@ -53,33 +52,33 @@ internal sealed partial class HidDevice : IDisposable
             NumberFeatureDataIndices;
     }
 
-    [LibraryImport("hid.dll")]
-    private static partial void HidD_GetHidGuid(out Guid guid);
-    [LibraryImport("hid.dll")]
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
+    private static extern void HidD_GetHidGuid(out Guid guid);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_GetAttributes(SafeFileHandle h, ref HIDD_ATTRIBUTES attrs);
-    [LibraryImport("hid.dll")]                                        // C out param: raw pointer out
+    private static extern bool HidD_GetAttributes(SafeFileHandle h, ref HIDD_ATTRIBUTES attrs);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]                                        // C out param: raw pointer out
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_GetPreparsedData(SafeFileHandle h, out nint data);
-    [LibraryImport("hid.dll")]
+    private static extern bool HidD_GetPreparsedData(SafeFileHandle h, out nint data);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_FreePreparsedData(nint data);
-    [LibraryImport("hid.dll")]
-    private static partial int HidP_GetCaps(nint data, out HIDP_CAPS caps);
-    [LibraryImport("hid.dll")]
+    private static extern bool HidD_FreePreparsedData(nint data);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
+    private static extern int HidP_GetCaps(nint data, out HIDP_CAPS caps);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_GetProductString(SafeFileHandle h,
+    private static extern bool HidD_GetProductString(SafeFileHandle h,
         [Out] byte[] buffer, int length);
-    [LibraryImport("hid.dll")]
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_GetInputReport(SafeFileHandle h,
+    private static extern bool HidD_GetInputReport(SafeFileHandle h,
         [In, Out] byte[] buffer, int length);
-    [LibraryImport("hid.dll")]
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_FlushQueue(SafeFileHandle h);
-    [LibraryImport("hid.dll")]
+    private static extern bool HidD_FlushQueue(SafeFileHandle h);
+    [DllImport("hid.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.U1)]
-    private static partial bool HidD_GetFeature(SafeFileHandle h,
+    private static extern bool HidD_GetFeature(SafeFileHandle h,
         [In, Out] byte[] buffer, int length);
 
     /// <summary>
@@ -91,18 +90,18 @@ internal sealed partial class HidDevice : IDisposable
     private const uint FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2, OPEN_EXISTING = 3;
     private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
 
-    [LibraryImport("kernel32.dll", EntryPoint = "CreateFileW", SetLastError = true,
-        StringMarshalling = StringMarshalling.Utf16)]
-    private static partial SafeFileHandle CreateFile(string name, uint access, uint share,
+    [DllImport("kernel32.dll", EntryPoint = "CreateFileW", SetLastError = true,
+        CharSet = CharSet.Unicode)]
+    private static extern SafeFileHandle CreateFile(string name, uint access, uint share,
         nint security, uint creation, uint flags, nint template);
 
-    [LibraryImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_Interface_List_SizeW",
-        StringMarshalling = StringMarshalling.Utf16)]
-    private static partial uint CM_Get_Device_Interface_List_Size(out uint len, ref Guid classGuid,
+    [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_Interface_List_SizeW",
+        CharSet = CharSet.Unicode)]
+    private static extern uint CM_Get_Device_Interface_List_Size(out uint len, ref Guid classGuid,
         string deviceId, uint flags);
-    [LibraryImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_Interface_ListW",
-        StringMarshalling = StringMarshalling.Utf16)]
-    private static partial uint CM_Get_Device_Interface_List(ref Guid classGuid, string deviceId,
+    [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_Interface_ListW",
+        CharSet = CharSet.Unicode)]
+    private static extern uint CM_Get_Device_Interface_List(ref Guid classGuid, string deviceId,
         [Out] char[] buffer, uint len, uint flags);
 
     private const uint CM_GET_DEVICE_INTERFACE_LIST_PRESENT = 0;
@@ -182,7 +181,7 @@ internal sealed partial class HidDevice : IDisposable
             using var cts = new CancellationTokenSource(Math.Max(1, timeoutMs));
             int n = _stream.ReadAsync(buf, cts.Token).AsTask().GetAwaiter().GetResult();
             // The range copies only the bytes received; a zero-byte read is reported as null.
-            return n > 0 ? buf[..n] : null;
+            return n > 0 ? buf.AsSpan(0, n).ToArray() : null;
         }
         catch (OperationCanceledException)
         {
@@ -277,5 +276,5 @@ internal sealed partial class HidDevice : IDisposable
     // Overlapped only for the handles kept for IO; probe handles are opened without it.
     private static SafeFileHandle Open(string path, uint access, bool overlapped = false)
         => CreateFile(path, access, FILE_SHARE_READ | FILE_SHARE_WRITE,
-            nint.Zero, OPEN_EXISTING, overlapped ? FILE_FLAG_OVERLAPPED : 0, nint.Zero);
+            0, OPEN_EXISTING, overlapped ? FILE_FLAG_OVERLAPPED : 0, 0);
 }

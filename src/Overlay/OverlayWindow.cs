@@ -35,7 +35,7 @@ internal sealed class OverlayWindow : NativeWindow, IDisposable
         {
             Caption = "BlueBat overlay",
             Parent = taskbar,
-            Style = 0x54000000,  // WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS
+            Style = 0x44000000,  // WS_CHILD | WS_CLIPSIBLINGS; MoveTo shows it
             ExStyle = Native.WS_EX_NOACTIVATE | Native.WS_EX_LAYERED | Native.WS_EX_TOOLWINDOW,
             X = 0, Y = 0, Width = 1, Height = 1
         };

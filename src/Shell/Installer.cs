@@ -162,12 +162,10 @@ internal static class Installer
     }
 
     // WScript.Shell is the dependable way to write a .lnk without a COM
-    // interop package; it is reached through late binding.
+    // interop package; it is reached through late binding (CreateObject, which Mono also serves).
     private static void CreateShortcut(string path, string target)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell")
-            ?? throw new InvalidOperationException("WScript.Shell is not available.");
-        var shell = Activator.CreateInstance(shellType)!;
+        var shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         try
         {
             dynamic o = shell;
@@ -179,11 +177,11 @@ internal static class Installer
             link.Save();
             // The shell object is released in the finally block even if a property assignment
             // throws.
-            Marshal.FinalReleaseComObject(link);
+            if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
         }
         finally
         {
-            Marshal.FinalReleaseComObject(shell);
+            if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
         }
     }
 

@@ -157,8 +157,8 @@ internal sealed class TrayApp : ApplicationContext
         // Another launch calls ShowFromSecondLaunch and a quit request ends the message loop; the
         // current synchronization context is passed along with both.
         instance.Listen(SynchronizationContext.Current,
-            onGetAttention: ShowFromSecondLaunch,
-            onQuit: ExitThread);
+            show: ShowFromSecondLaunch,
+            exit: ExitThread);
 
         _icon.BalloonTipClicked += (_, _) =>
         {
