@@ -3,6 +3,7 @@
  * service-node battery, the classic name and kind, WinRT connection state and the GATT fallback.
  */
 using BlueBat.Battery;
+using BlueBat.Settings;
 using Xunit;
 
 namespace BlueBat.Tests;
@@ -31,5 +32,28 @@ public class BluetoothTests
         Assert.Equal(64, devices[1].Battery);
         Assert.Equal(false, devices[2].IsConnected);
         Assert.Equal(DeviceKind.Mouse, devices[2].Kind);
+    
+    }
+
+    [Fact]
+    public async Task Monitor_applies_the_users_names_and_keeps_the_reported_one()
+    {
+        var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        var file = Path.Combine(config, "devices.txt");
+        File.WriteAllLines(file,
+        [
+            @"node BTHENUM\DEV_001122AABBCC\7&1b&0&BLUETOOTHDEVICE_001122AABBCC | FriendlyName=Buds Pro | Battery=40 | Connected=1",
+            @"node BTHENUM\DEV_DEADBEEF0001\7&4e&0&BLUETOOTHDEVICE_DEADBEEF0001 | FriendlyName=Speaker | Battery=90 | Connected=1",
+        ]);
+        Environment.SetEnvironmentVariable("BLUEBAT_DEVICES", file);
+        AppSettings.Update(s => s.Names["001122aabbcc"] = "  Zed Buds ");
+
+        using var monitor = new DeviceMonitor(TimeSpan.FromMinutes(1));
+        await monitor.RefreshAsync();
+
+        Assert.NotNull(monitor.LastRefresh);
+        Assert.Equal(["Speaker", "Zed Buds"], monitor.Devices.Select(d => d.Name));
+        Assert.Equal("Buds Pro", monitor.OriginalName("001122AABBCC"));
     }
 }
