@@ -8,6 +8,7 @@ using Xunit;
 
 namespace BlueBat.Tests;
 
+[Collection("Environment")]
 public class InstanceTests
 {
     [Fact]

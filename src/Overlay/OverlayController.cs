@@ -327,7 +327,8 @@ internal sealed class OverlayController : IDisposable
         {
             if (Handle == IntPtr.Zero) return;
             Native.DeregisterShellHookWindow(Handle);
-            DestroyHandle();
+            // DestroyWindow rather than DestroyHandle, which Mono only supports for a control's window.
+            Native.DestroyWindow(Handle);
         }
 
         protected override void WndProc(ref Message m)

@@ -154,8 +154,9 @@ internal sealed class OverlayWindow : NativeWindow, IDisposable
 
     public void Dispose()
     {
-        // After DestroyHandle the handle is zero, so a second Dispose does nothing.
+        // After DestroyWindow the handle is zero, so a second Dispose does nothing. DestroyHandle
+        // isn't used: Mono supports it only for a control's window.
         if (Handle != IntPtr.Zero)
-            DestroyHandle();
+            Native.DestroyWindow(Handle);
     }
 }

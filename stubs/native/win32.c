@@ -32,6 +32,7 @@ intptr_t FindWindowW(const wchar16 *cls, const wchar16 *title) { (void)cls; (voi
 intptr_t FindWindowExW(intptr_t parent, intptr_t after, const wchar16 *cls, const wchar16 *title)
 { (void)parent; (void)after; (void)cls; (void)title; return 0; }
 BOOL IsWindow(intptr_t hwnd) { (void)hwnd; return 0; }
+BOOL DestroyWindow(intptr_t hwnd) { (void)hwnd; return 0; }
 BOOL IsWindowVisible(intptr_t hwnd) { (void)hwnd; return 0; }
 intptr_t GetParent(intptr_t hwnd) { (void)hwnd; return 0; }
 BOOL GetWindowRect(intptr_t hwnd, int *rect) { (void)hwnd; memset(rect, 0, 16); return 0; }
