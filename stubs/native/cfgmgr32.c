@@ -1,99 +1,86 @@
 /*
- * Stand-in for the cfgmgr32 device-node calls BlueBat makes (Windows supplies them). Nodes come from
- * the device data file named by BLUEBAT_DEVICES, reread whenever a list of ids is asked for, one
- * node per line:
+ * Stand-in for the cfgmgr32 device-node and device-interface calls BlueBat makes (Windows supplies
+ * them). Nodes and HID interfaces come from the device data file named by BLUEBAT_DEVICES (read
+ * through devfile.h), reread whenever a list is asked for, one per line:
  *   node <instance id> | FriendlyName=… | DeviceDesc=… | ContainerCategory=a,b | ClassOfDevice=0x240404 | Battery=85 | Present=0
+ *   hid <interface path ending in the class GUID> | … (the properties the hid stand-in reads)
  * Lines starting with anything else (comments, other stand-ins' lines) are skipped here.
  */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
+#define _GNU_SOURCE
 #include <strings.h>
-#include <stdint.h>
+#include "devfile.h"
 
-typedef uint16_t wchar16;
 enum { CR_SUCCESS = 0, CR_NO_SUCH_DEVNODE = 0x0D, CR_BUFFER_SMALL = 0x1A, CR_NO_SUCH_VALUE = 0x25 };
 
-typedef struct { char id[256]; char props[1024]; } node_t;
-static node_t nodes[256];
-static int node_count;
+static entry_t nodes[256], hids[64];
+static int node_count, hid_count;
 
-static void trim(char *s)
-{
-    char *b = s; while (*b == ' ' || *b == '\t') b++;
-    memmove(s, b, strlen(b) + 1);
-    size_t n = strlen(s); while (n && (s[n - 1] == ' ' || s[n - 1] == '\t' || s[n - 1] == '\r' || s[n - 1] == '\n')) s[--n] = 0;
-}
-
-static void load(void)
-{
-    node_count = 0;
-    const char *path = getenv("BLUEBAT_DEVICES");
-    FILE *f = path ? fopen(path, "r") : NULL;
-    if (!f) return;
-    char line[1400];
-    while (fgets(line, sizeof line, f) && node_count < 256) {
-        if (strncmp(line, "node ", 5)) continue;
-        char *bar = strchr(line, '|');
-        node_t *n = &nodes[node_count];
-        n->props[0] = 0;
-        if (bar) { *bar = 0; snprintf(n->props, sizeof n->props, "|%s", bar + 1); }
-        snprintf(n->id, sizeof n->id, "%s", line + 5);
-        trim(n->id);
-        if (!strstr(n->props, "Present=0")) node_count++;
-    }
-    fclose(f);
-}
-
-/* The value of "name=" in a node's properties, trimmed, or 0 when absent. */
-static int prop(const node_t *n, const char *name, char *out, size_t max)
-{
-    char key[64]; snprintf(key, sizeof key, "|%s=", name);
-    char spaced[64]; snprintf(spaced, sizeof spaced, "| %s=", name);
-    const char *p = strstr(n->props, key), *v;
-    if (p) v = p + strlen(key); else if ((p = strstr(n->props, spaced))) v = p + strlen(spaced); else return 0;
-    size_t len = strcspn(v, "|");
-    if (len >= max) len = max - 1;
-    memcpy(out, v, len); out[len] = 0; trim(out);
-    return 1;
-}
-
-static void narrow(const wchar16 *w, char *out, size_t max)
-{
-    size_t i = 0; for (; w && w[i] && i < max - 1; i++) out[i] = (char)w[i];
-    out[i] = 0;
-}
-
-static int matches(const node_t *n, const char *filter)
+static int matches(const entry_t *n, const char *filter)
 {
     size_t len = strlen(filter);
     return !strncasecmp(n->id, filter, len) && n->id[len] == '\\';
+}
+
+/* An interface path ends in its class GUID, as "{4d1e55b2-f16f-11cf-88cb-001111000030}". */
+static int in_class(const entry_t *n, const char *guid) { return strcasestr(n->id, guid) != NULL; }
+
+/* Writes the ids that keep accepts, each NUL-terminated, and a closing NUL; with no buffer it only
+   counts the characters into *len. */
+static unsigned put_list(const entry_t *e, int count, int (*keep)(const entry_t *, const char *),
+                         const char *arg, wchar16 *buf, unsigned *len)
+{
+    unsigned at = 0;
+    for (int i = 0; i < count; i++) {
+        if (!keep(&e[i], arg)) continue;
+        for (const char *c = e[i].id;; c++) {
+            if (buf && at >= *len) return CR_BUFFER_SMALL;
+            if (buf) buf[at] = (unsigned char)*c;
+            at++;
+            if (!*c) break;
+        }
+    }
+    if (buf && at >= *len) return CR_BUFFER_SMALL;
+    if (buf) buf[at] = 0; else *len = at + 1;
+    return CR_SUCCESS;
 }
 
 unsigned CM_Get_Device_ID_List_SizeW(unsigned *len, const wchar16 *filter, unsigned flags)
 {
     (void)flags;
     char f[256]; narrow(filter, f, sizeof f);
-    load();
-    *len = 1;
-    for (int i = 0; i < node_count; i++) if (matches(&nodes[i], f)) *len += strlen(nodes[i].id) + 1;
-    return CR_SUCCESS;
+    node_count = load("node", nodes, 256);
+    return put_list(nodes, node_count, matches, f, NULL, len);
 }
 
 unsigned CM_Get_Device_ID_ListW(const wchar16 *filter, wchar16 *buf, unsigned len, unsigned flags)
 {
     (void)flags;
     char f[256]; narrow(filter, f, sizeof f);
-    unsigned at = 0;
-    for (int i = 0; i < node_count; i++) {
-        if (!matches(&nodes[i], f)) continue;
-        size_t l = strlen(nodes[i].id);
-        if (at + l + 2 > len) return CR_BUFFER_SMALL;
-        for (size_t c = 0; c <= l; c++) buf[at++] = (unsigned char)nodes[i].id[c];
-    }
-    if (at + 1 > len) return CR_BUFFER_SMALL;
-    buf[at] = 0;
-    return CR_SUCCESS;
+    return put_list(nodes, node_count, matches, f, buf, &len);
+}
+
+typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } guid_t;
+
+static void guid_text(const guid_t *g, char *out)
+{
+    sprintf(out, "{%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x}", g->d1, g->d2, g->d3,
+            g->d4[0], g->d4[1], g->d4[2], g->d4[3], g->d4[4], g->d4[5], g->d4[6], g->d4[7]);
+}
+
+/* The HID interfaces are the hid lines of the data file; BlueBat asks for all devices (no id). */
+unsigned CM_Get_Device_Interface_List_SizeW(unsigned *len, const guid_t *cls, const wchar16 *id, unsigned flags)
+{
+    (void)id; (void)flags;
+    char g[40]; guid_text(cls, g);
+    hid_count = load("hid", hids, 64);
+    return put_list(hids, hid_count, in_class, g, NULL, len);
+}
+
+unsigned CM_Get_Device_Interface_ListW(const guid_t *cls, const wchar16 *id, wchar16 *buf, unsigned len, unsigned flags)
+{
+    (void)id; (void)flags;
+    char g[40]; guid_text(cls, g);
+    return put_list(hids, hid_count, in_class, g, buf, &len);
 }
 
 unsigned CM_Locate_DevNodeW(unsigned *devinst, const wchar16 *id, unsigned flags)
@@ -112,7 +99,7 @@ unsigned CM_Get_DevNode_PropertyW(unsigned devinst, const devpropkey_t *key, uns
 {
     (void)flags;
     if (devinst < 1 || (int)devinst > node_count) return CR_NO_SUCH_DEVNODE;
-    const node_t *n = &nodes[devinst - 1];
+    const entry_t *n = &nodes[devinst - 1];
     const char *name = NULL;
     if (key->d1 == 0xa45c254e && key->pid == 2) name = "DeviceDesc";
     else if (key->d1 == 0xa45c254e && key->pid == 14) name = "FriendlyName";
