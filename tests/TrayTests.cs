@@ -1,6 +1,6 @@
 /*
- * The tray job: after the first read the icon's tooltip lists the connected devices lowest first,
- * the menu has an item per device, and Exit tears the tray down.
+ * The tray job: after the first read the icon's tooltip lists the connected devices lowest first
+ * (cut to what NotifyIcon takes), the menu has an item per device, and Exit tears the tray down.
  */
 using System.Reflection;
 using System.Windows.Forms;
@@ -24,6 +24,7 @@ public class TrayTests
             @"node BTHLE\DEV_A1B2C3D4E5F6\7&2c&0&A1B2C3D4E5F6 | FriendlyName=MX Keys | ContainerCategory=Input.Keyboard | Battery=15 | Connected=1",
             @"node BTHLE\DEV_C0FFEE123456\7&3d&0&C0FFEE123456 | FriendlyName=Pulse Band | Battery=64 | Connected=1",
             @"node BTHLE\DEV_DEADBEEF0001\7&4e&0&DEADBEEF0001 | FriendlyName=Old Mouse | Battery=90 | Connected=0",
+            @"node BTHLE\DEV_FACE00000001\7&5f&0&FACE00000001 | FriendlyName=Noise Cancelling Headphones Pro | Battery=80 | Connected=1",
         ]);
         Environment.SetEnvironmentVariable("BLUEBAT_DEVICES", file);
 
@@ -36,8 +37,9 @@ public class TrayTests
             Thread.Sleep(20);
         }
 
-        Assert.Equal("MX Keys: 15%\nPulse Band: 64%", icon.Text);
-        Assert.Equal(["MX Keys", "Pulse Band", "Old Mouse"],
+        // Cut to the 63 characters that NotifyIcon takes.
+        Assert.Equal("MX Keys: 15%\nPulse Band: 64%\nNoise Cancelling Headphones Pro: …", icon.Text);
+        Assert.Equal(["MX Keys", "Noise Cancelling Headphones Pro", "Pulse Band", "Old Mouse"],
             icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Where(i => i.HasDropDownItems && i.Text.Contains(" — "))
                 .Select(i => i.Text.Substring(0, i.Text.IndexOf(" — ")).Trim()));
         app.ExitThread();

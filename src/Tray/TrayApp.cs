@@ -22,9 +22,10 @@ namespace BlueBat.Tray;
 internal sealed class TrayApp : ApplicationContext
 {
     /// <summary>
-    /// The longest text a notification area tooltip is given; anything longer is cut here.
+    /// The longest text a notification area tooltip is given (NotifyIcon.Text on .NET Framework
+    /// throws past 63); anything longer is cut here.
     /// </summary>
-    private const int TooltipMax = 127;
+    private const int TooltipMax = 63;
 
     private readonly NotifyIcon _icon;
     private readonly ContextMenuStrip _menu = new();
@@ -404,7 +405,7 @@ internal sealed class TrayApp : ApplicationContext
     /// <summary>
     /// Lists shown devices by rising level, so levels 40, none and 90 give the order 40, 90, then
     /// the one without a level. The result is capped at TooltipMax: a longer text keeps its first
-    /// 126 characters plus "…", 127 in all.
+    /// 62 characters plus "…", 63 in all.
     /// </summary>
     private static string BuildTooltip(List<BtDevice> shown, int? lowest)
     {
