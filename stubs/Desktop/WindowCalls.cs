@@ -1,10 +1,11 @@
 /*
  * The window half of the stand-in desktop: answers the window calls of the native user32
  * stand-in (stubs/native/win32.c) for the Windows Forms windows of this process. Lookups and class
- * names come from the controls (the class name is AccessibleDescription); rects, parents, moves,
- * showing and destroying go through Mono's own window driver, XplatUI, reached by reflection. A
- * layered window's bitmap, blended over its parent's colour, becomes the X window's background, so
- * the X server keeps it painted.
+ * names come from the controls (the class name is AccessibleDescription), rects from Mono's record
+ * of each window, and moves, showing and destroying go through Mono's window driver, XplatUI, both
+ * reached by reflection; a bare NativeWindow, which Mono handles only as a control's, is given a
+ * stand-in control. A layered window's bitmap, blended over its parent's colour, becomes the X
+ * window's background, so the X server keeps it painted.
  */
 using System.Reflection;
 using System.Runtime.InteropServices;
