@@ -54,6 +54,8 @@ internal sealed class DeviceListPopup : Forms.Form
 	/// row becomes 69 px.
 	/// </summary>
 	private float _scale = 1f;
+	/// <summary>The anchor ShowAt was last given, so a refresh lays the list out there again.</summary>
+	private Rectangle _anchor;
 
 	public DeviceListPopup()
 	{
@@ -94,9 +96,9 @@ internal sealed class DeviceListPopup : Forms.Form
 		_lastRefresh = lastRefresh;
 		if (Visible)
 		{
-			// Passing the current bounds as the anchor picks the same monitor and recomputes the
-			// height for the new row count.
-			Relayout(Bounds);
+			// The anchor ShowAt was last given keeps the list on the same monitor and side, and
+			// the height is recomputed for the new row count.
+			Relayout(_anchor);
 			Invalidate();
 		}
 	}
@@ -108,6 +110,7 @@ internal sealed class DeviceListPopup : Forms.Form
 		if (Visible && Pinned && !pinned) return;
 		Pinned = pinned;
 		_light = IsLightTheme();
+		_anchor = anchor;
 		Relayout(anchor);
 		if (!Visible)
 		{
