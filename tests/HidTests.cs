@@ -1,8 +1,10 @@
 /*
  * The vendor receiver job: the simulated Aula receiver and Barracuda dongle of the data file are read
  * over HID into the keyboard and headset with their levels and charging state; a headset that is
- * off is listed without a level, as not connected.
+ * off is listed without a level, as not connected. --probe-receiver prints the device-info exchange
+ * with the receiver.
  */
+using System.Diagnostics;
 using BlueBat.Hid;
 using Xunit;
 
@@ -28,5 +30,23 @@ public class HidTests
         File.WriteAllLines(file, [Barracuda + " | Asleep=1"]);
         var off = Assert.Single(VendorReader.Read());
         Assert.Equal((null, false), (off.Battery, off.IsConnected));
+    }
+
+    [Fact]
+    public void Probe_receiver_prints_the_device_info_exchange()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, [Aula]);
+        Environment.SetEnvironmentVariable("BLUEBAT_DEVICES", file);
+
+        using var probe = Process.Start(new ProcessStartInfo("mono", $"\"{typeof(VendorReader).Assembly.Location}\" --probe-receiver")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var lines = probe.StandardOutput.ReadToEnd().Split('\n');
+        Assert.True(probe.WaitForExit(30_000));
+
+        Assert.Equal(0, probe.ExitCode);
+        Assert.Contains("device info (05):", lines);
+        // The reply carries the receiver's vendor and product ids, 3554 and FA09, low byte first.
+        Assert.Contains(lines, l => l.StartsWith("  reply 1385") && l.Contains("543509FA"));
     }
 }

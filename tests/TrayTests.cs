@@ -1,9 +1,14 @@
 /*
  * The tray job: after the first read the icon's tooltip lists the connected devices lowest first
  * (cut to what NotifyIcon takes), the menu has an item per device, and Exit tears the tray down.
+ * The pinned device list keeps its place while the devices refresh, and the low-battery balloon
+ * warns once per device while it stays low.
  */
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using BlueBat.Battery;
+using BlueBat.Settings;
 using BlueBat.Shell;
 using BlueBat.Tray;
 using Xunit;
@@ -43,5 +48,46 @@ public class TrayTests
             icon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Where(i => i.HasDropDownItems && i.Text.Contains(" — "))
                 .Select(i => i.Text.Substring(0, i.Text.IndexOf(" — ")).Trim()));
         app.ExitThread();
+    }
+
+    [Fact]
+    public void Pinned_list_keeps_its_place_and_takes_the_new_height_on_refresh()
+    {
+        using var popup = new DeviceListPopup();
+        var work = Screen.PrimaryScreen.WorkingArea;
+        popup.SetDevices([new("A1B2C3D4E5F6", "MX Keys", 15, true, true)], DateTime.Now);
+        popup.ShowAt(new Rectangle(work.Right - 40, work.Top, 32, 32), pinned: true);
+        var before = popup.Bounds;
+
+        popup.SetDevices([new("A1B2C3D4E5F6", "MX Keys", 15, true, true), new("C0FFEE123456", "Pulse Band", 64, true, true)], DateTime.Now);
+
+        Assert.Equal(before.Location, popup.Location);
+        Assert.True(popup.Height > before.Height);
+    }
+
+    [Fact]
+    public void Low_battery_warns_once_while_low_and_again_after_recovering()
+    {
+        using var icon = new NotifyIcon { Visible = true };
+        int balloons = 0;
+        icon.BalloonTipShown += (_, _) => balloons++;
+        var notifier = new LowBatteryNotifier(icon);
+        void Check(int keys, int band) => notifier.Check(
+            [new("A1B2C3D4E5F6", "MX Keys", keys, true, true), new("C0FFEE123456", "Pulse Band", band, true, true)]);
+        AppSettings.Update(s => (s.LowPercent, s.LowBatteryNotifications) = (20, true));
+
+        Check(20, 64);
+        Check(12, 64);
+        Assert.Equal(1, balloons);
+        Check(25, 64);
+        Check(18, 64);
+        Assert.Equal(2, balloons);
+
+        AppSettings.Update(s => s.LowBatteryNotifications = false);
+        Check(18, 10);
+        Assert.Equal(2, balloons);
+        AppSettings.Update(s => s.LowBatteryNotifications = true);
+        Check(18, 10);
+        Assert.Equal(3, balloons);
     }
 }

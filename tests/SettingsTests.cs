@@ -1,0 +1,39 @@
+/*
+ * The settings job: an edit of settings.json on disk is loaded, and a file with a JSON error keeps
+ * the settings loaded before it.
+ */
+using System.Windows.Forms;
+using BlueBat.Settings;
+using Xunit;
+
+namespace BlueBat.Tests;
+
+[Collection("Environment")]
+public class SettingsTests
+{
+    [Fact]
+    public void Edited_file_is_loaded_and_a_broken_one_keeps_the_previous_settings()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        AppSettings.Initialize();
+        int changes = 0;
+        AppSettings.Changed += (_, _) => changes++;
+
+        File.WriteAllText(AppSettings.FilePath, "{ \"LowPercent\": 33, \"MediumPercent\": 10 }");
+        Pump(TimeSpan.FromSeconds(10), () => changes > 0);
+        Assert.Equal((33, 33), (AppSettings.Current.LowPercent, AppSettings.Current.MediumPercent));
+
+        File.WriteAllText(AppSettings.FilePath, "{ \"LowPercent\": 44, ");
+        Pump(TimeSpan.FromSeconds(2), () => false);
+        Assert.Equal((1, 33), (changes, AppSettings.Current.LowPercent));
+    }
+
+    private static void Pump(TimeSpan limit, Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow + limit; !done() && DateTime.UtcNow < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+}
