@@ -1,7 +1,10 @@
 /*
  * The taskbar strip job: on the stand-in desktop's taskbar, the strip draws the richest layout that
- * fits the room there, and less room never gives a wider layout.
+ * fits the room there, less room never gives a wider layout, and a taskbar that turns vertical
+ * loses its strip.
  */
+using System.Drawing;
+using System.Windows.Forms;
 using BlueBat.Battery;
 using BlueBat.Desktop;
 using BlueBat.Overlay;
@@ -39,5 +42,24 @@ public class OverlayTests
 
         Assert.Equal([OverlayDetail.Full, OverlayDetail.Compact, OverlayDetail.Lowest], details.Distinct());
         Assert.Equal(details.OrderBy(d => d), details);
+    }
+
+    [Fact]
+    public void Strip_leaves_a_taskbar_that_turns_vertical()
+    {
+        using var taskbar = new Taskbar(TaskbarLocator.IsWindows11, light: false);
+        taskbar.Show();
+        WindowCalls.Attach();
+        using var monitor = new DeviceMonitor(TimeSpan.FromMinutes(1));
+        using var controller = new OverlayController(monitor);
+        Assert.True(controller.IsAttached);
+
+        taskbar.Bounds = new Rectangle(0, 0, 48, 700);
+        for (var until = DateTime.UtcNow.AddSeconds(3); controller.IsAttached && DateTime.UtcNow < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.False(controller.IsAttached);
     }
 }

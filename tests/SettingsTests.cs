@@ -1,6 +1,6 @@
 /*
- * The settings job: an edit of settings.json on disk is loaded, and a file with a JSON error keeps
- * the settings loaded before it.
+ * The settings job: an edit of settings.json on disk is loaded, a file with a JSON error keeps
+ * the settings loaded before it, and custom names that differ only in case load too.
  */
 using System.Windows.Forms;
 using BlueBat.Settings;
@@ -26,6 +26,11 @@ public class SettingsTests
         File.WriteAllText(AppSettings.FilePath, "{ \"LowPercent\": 44, ");
         Pump(TimeSpan.FromSeconds(2), () => false);
         Assert.Equal((1, 33), (changes, AppSettings.Current.LowPercent));
+
+        // Names are looked up ignoring case, so of two keys that differ only in case the last wins.
+        File.WriteAllText(AppSettings.FilePath, "{ \"Names\": { \"A1B2C3\": \"Desk\", \"a1b2c3\": \"Keys\" } }");
+        Pump(TimeSpan.FromSeconds(10), () => changes > 1);
+        Assert.Equal("Keys", AppSettings.Current.DisplayName("A1B2C3", "MX Keys"));
     }
 
     private static void Pump(TimeSpan limit, Func<bool> done)

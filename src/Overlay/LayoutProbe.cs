@@ -46,6 +46,8 @@ internal sealed class LayoutProbe : IDisposable
     /// Collapses any number of requests made during a walk into one follow-up walk.
     /// </summary>
     private int _pending;
+    /// <summary>The taskbar list of the latest request made during a walk.</summary>
+    private IReadOnlyList<(nint Taskbar, Native.RECT Rect)>? _pendingTaskbars;
     private bool _disposed;
 
     public event EventHandler? Changed;
@@ -58,6 +60,7 @@ internal sealed class LayoutProbe : IDisposable
         if (_disposed || !TaskbarLocator.IsWindows11) return;
         if (Interlocked.Exchange(ref _running, 1) == 1)
         {
+            _pendingTaskbars = taskbars;
             Interlocked.Exchange(ref _pending, 1);
             return;
         }
@@ -94,8 +97,8 @@ internal sealed class LayoutProbe : IDisposable
                 Interlocked.Exchange(ref _running, 0);
             }
             if (changed && !_disposed) _ui.Post(_ => Changed?.Invoke(this, EventArgs.Empty), null);
-            // The follow-up walk reuses this call's taskbar list.
-            if (Interlocked.Exchange(ref _pending, 0) == 1) Request(taskbars);
+            // The follow-up walk takes the list of the latest request made during this walk.
+            if (Interlocked.Exchange(ref _pending, 0) == 1) Request(_pendingTaskbars ?? taskbars);
         });
     }
 

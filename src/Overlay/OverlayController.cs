@@ -106,9 +106,11 @@ internal sealed class OverlayController : IDisposable
                 bool exists = taskbars.Any(t => t.Taskbar == hwnd);
                 // A missing taskbar counts up one per Tick; with NotReadyLimit 5, a taskbar absent
                 // on five Ticks in a row (counts 1 to 5) loses its overlay at the fifth, while a
-                // dead overlay or destroyed taskbar window is removed at once.
+                // dead overlay, a destroyed taskbar window or a taskbar turned vertical is removed
+                // at once.
                 _notReady[hwnd] = exists ? 0 : _notReady.GetValueOrDefault(hwnd) + 1;
-                if (!overlay.IsAlive || !Native.IsWindow(hwnd) || _notReady[hwnd] >= NotReadyLimit)
+                if (!overlay.IsAlive || !Native.IsWindow(hwnd) || _notReady[hwnd] >= NotReadyLimit
+                    || taskbars.Any(t => t.Taskbar == hwnd && !t.IsHorizontal))
                 {
                     overlay.Dispose();
                     _overlays.Remove(hwnd);

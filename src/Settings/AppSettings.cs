@@ -166,8 +166,10 @@ internal sealed class AppSettings
         MediumPercent = Math.Clamp(MediumPercent, LowPercent, 100);
         HiddenDevices ??= [];
         // Rebuilt with an ignore-case comparer because a dictionary that comes from JSON may not
-        // have one, and DisplayName relies on it.
-        Names = new Dictionary<string, string>(Names ?? [], StringComparer.OrdinalIgnoreCase);
+        // have one, and DisplayName relies on it. Of keys that differ only in case, the last wins.
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in Names ?? []) names[pair.Key] = pair.Value;
+        Names = names;
     }
 
     /// <summary>

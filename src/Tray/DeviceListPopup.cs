@@ -250,7 +250,7 @@ internal sealed class DeviceListPopup : Forms.Form
 		using var fgBrush = new SolidBrush(fg);
 		using var subBrush = new SolidBrush(sub);
 		// Names longer than the text column are cut with an ellipsis instead of wrapping.
-		var noWrap = new StringFormat(StringFormat.GenericTypographic)
+		using var noWrap = new StringFormat(StringFormat.GenericTypographic)
 		{ Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
 
 		int pad = Px(PadDip);
@@ -328,7 +328,7 @@ internal sealed class DeviceListPopup : Forms.Form
 				FillRounded(g, fillBrush, new RectangleF(barX, barY, Math.Max(barH, valueWidth * pct / 100f), barH), barH / 2f);
 			}
 
-			var valueFormat = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Far };
+			using var valueFormat = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Far };
 			float valueY = y + Px(7);
 			g.DrawString(d.BatteryText, valueFont, rowBrush,
 				new RectangleF(width - pad - barWidth, valueY, barWidth, Px(20)), valueFormat);

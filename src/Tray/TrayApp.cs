@@ -686,7 +686,7 @@ internal sealed class TrayApp : ApplicationContext
             var info = app is null
                 ? new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }
                 : new System.Diagnostics.ProcessStartInfo(app, $"\"{path}\"") { UseShellExecute = true };
-            System.Diagnostics.Process.Start(info);
+            System.Diagnostics.Process.Start(info)?.Dispose();
         }
         catch (Exception ex)
         {
