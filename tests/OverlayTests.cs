@@ -4,7 +4,6 @@
  * loses its strip.
  */
 using System.Drawing;
-using System.Windows.Forms;
 using BlueBat.Battery;
 using BlueBat.Desktop;
 using BlueBat.Overlay;
@@ -55,11 +54,7 @@ public class OverlayTests
         Assert.True(controller.IsAttached);
 
         taskbar.Bounds = new Rectangle(0, 0, 48, 700);
-        for (var until = DateTime.UtcNow.AddSeconds(3); controller.IsAttached && DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        SettingsTests.Pump(TimeSpan.FromSeconds(3), () => !controller.IsAttached);
         Assert.False(controller.IsAttached);
     }
 }

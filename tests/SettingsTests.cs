@@ -33,7 +33,8 @@ public class SettingsTests
         Assert.Equal("Keys", AppSettings.Current.DisplayName("A1B2C3", "MX Keys"));
     }
 
-    private static void Pump(TimeSpan limit, Func<bool> done)
+    /// <summary>Runs the message loop until done or the limit passes; the other tests use it too.</summary>
+    internal static void Pump(TimeSpan limit, Func<bool> done)
     {
         for (var until = DateTime.UtcNow + limit; !done() && DateTime.UtcNow < until;)
         {

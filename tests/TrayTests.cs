@@ -36,11 +36,7 @@ public class TrayTests
         using var instance = Instance.TryClaim()!;
         var app = new TrayApp(instance);
         var icon = (NotifyIcon)typeof(TrayApp).GetField("_icon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app);
-        for (var until = DateTime.UtcNow.AddSeconds(20); icon.Text.StartsWith("BlueBat: reading") && DateTime.UtcNow < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        SettingsTests.Pump(TimeSpan.FromSeconds(20), () => !icon.Text.StartsWith("BlueBat: reading"));
 
         // Cut to the 63 characters that NotifyIcon takes.
         Assert.Equal("MX Keys: 15%\nPulse Band: 64%\nNoise Cancelling Headphones Pro: …", icon.Text);
