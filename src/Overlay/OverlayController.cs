@@ -136,7 +136,7 @@ internal sealed class OverlayController : IDisposable
             // repaint in the new colours.
             if (_lastLight is not bool lightWas || lightWas != light)
             {
-                foreach (var o0 in _overlays.Values) o0.Invalidate();
+                foreach (var o in _overlays.Values) o.Invalidate();
                 _lastLight = light;
             }
 
@@ -222,17 +222,17 @@ internal sealed class OverlayController : IDisposable
     {
         if (DebugFlags.NoHook) return;
         // Hook only the taskbar's own thread and process.
-        uint th = Native.GetWindowThreadProcessId(taskbar, out uint pid);
+        uint threadId = Native.GetWindowThreadProcessId(taskbar, out uint pid);
         // Explorer restarting puts the taskbar on a new thread, so a changed thread id means the
         // hooks are replaced.
-        if (_hook != IntPtr.Zero && th == _hookThread) return;
+        if (_hook != IntPtr.Zero && threadId == _hookThread) return;
         Unhook();
         _hook = Native.SetWinEventHook(Native.EVENT_OBJECT_LOCATIONCHANGE, Native.EVENT_OBJECT_LOCATIONCHANGE,
-            IntPtr.Zero, _hookProc, pid, th, WinEventFlags);
+            IntPtr.Zero, _hookProc, pid, threadId, WinEventFlags);
         // SHOW through HIDE is one event range, so this second hook covers both show and hide.
         _hookShowHide = Native.SetWinEventHook(Native.EVENT_OBJECT_SHOW, Native.EVENT_OBJECT_HIDE,
-            IntPtr.Zero, _hookProc, pid, th, WinEventFlags);
-        _hookThread = th;
+            IntPtr.Zero, _hookProc, pid, threadId, WinEventFlags);
+        _hookThread = threadId;
         if (_hook == IntPtr.Zero)
             Log.Write("SetWinEventHook failed; relying on the 1-second timer.");
     }

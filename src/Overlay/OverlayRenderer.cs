@@ -41,7 +41,7 @@ internal static class OverlayRenderer
         bool showIcons = AppSettings.Current.ShowDeviceIcons;
         // The drawn battery glyph shows in Full mode, or whenever device icons are off; compact
         // mode with icons shows only the text reading.
-        bool showReading = full || !showIcons;
+        bool showSwatch = full || !showIcons;
 
         using var nameFont = new Font("Segoe UI", 11f * scale, GraphicsUnit.Pixel);
         using var batteryFont = new Font("Segoe UI Semibold", 12.5f * scale, GraphicsUnit.Pixel);
@@ -64,12 +64,12 @@ internal static class OverlayRenderer
         // Sizes are in DIPs scaled to pixels; at scale 1.5, padX is 9, swatch 24 and swatchH 12.
         int padX = Px(6f, scale), swatch = Px(16f, scale), swatchH = Px(8f, scale);
         int bolt = Px(9f, scale), gap = Px(4f, scale);
-        int nameSlot = showIcons && !empty ? Px(full ? 16f : 14f, scale) : 0;
+        int iconSlot = showIcons && !empty ? Px(full ? 16f : 14f, scale) : 0;
         // The icon column is the glyph slot plus a gap before the text: in Full at scale 1 that is
         // 16 + 7 = 23 px.
-        int icon = nameSlot > 0 ? Px(full ? 7f : 5f, scale) : 0;
+        int iconGap = iconSlot > 0 ? Px(full ? 7f : 5f, scale) : 0;
 
-        var pieces = new List<int>(shown.Count);
+        var columnWidths = new List<int>(shown.Count);
         using (var probe = new Bitmap(1, 1))
         using (var g = Graphics.FromImage(probe))
         {
@@ -79,19 +79,19 @@ internal static class OverlayRenderer
                 // Reading width is the optional swatch plus gap, the measured battery text, and
                 // room for the bolt when charging; at scale 1 with the swatch and a charging
                 // device, that is 16 + 4 + text + 9.
-                int textW = (showReading ? swatch + gap : 0)
+                int readingW = (showSwatch ? swatch + gap : 0)
                     + (int)Math.Ceiling(Measure(g, d.BatteryText, batteryFont))
                     + (d.Charging ? bolt : 0);
                 int nameW = full ? (int)Math.Ceiling(Measure(g, Shorten(d.Name), nameFont)) : 0;
                 // In Full the name sits above the reading, so the column takes the wider of the
                 // two, not their sum.
-                pieces.Add(nameSlot + icon + Math.Max(nameW, textW));
+                columnWidths.Add(iconSlot + iconGap + Math.Max(nameW, readingW));
             }
         }
 
         int colGap = Px(full ? 14f : 10f, scale);
         // For two compact columns of 40 and 50 px at scale 1: 6·2 + 90 + 10·1 = 112 px.
-        int width = padX * 2 + pieces.Sum() + colGap * (shown.Count - 1);
+        int width = padX * 2 + columnWidths.Sum() + colGap * (shown.Count - 1);
         // Both sizes are kept at least 1 because a Bitmap cannot be created with a zero dimension.
         var bmp = new Bitmap(Math.Max(width, 1), Math.Max(height, 1), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         using var gr = Graphics.FromImage(bmp);
@@ -112,21 +112,21 @@ internal static class OverlayRenderer
         for (int k = 0; k < shown.Count; k++)
         {
             BtDevice d = shown[k];
-            int nameEnd = x;
-            if (nameSlot > 0)
+            int textX = x;
+            if (iconSlot > 0)
             {
                 string ch = DeviceIcons.Glyph(d.Kind, d.IsUsbReceiver).ToString();
                 // Full mode dims the glyph to sit with the dim name; it is centred on the whole
                 // strip height with a 1 px downward nudge.
                 gr.DrawString(ch, glyphFont, full ? dimBrush : fgBrush, x, (height - glyphH) / 2f + Px(1, scale), StringFormat.GenericTypographic);
-                nameEnd = x + nameSlot + icon;
+                textX = x + iconSlot + iconGap;
             }
             if (full)
-                gr.DrawString(Shorten(d.Name), nameFont, dimBrush, nameEnd, blockY, StringFormat.GenericTypographic);
+                gr.DrawString(Shorten(d.Name), nameFont, dimBrush, textX, blockY, StringFormat.GenericTypographic);
 
             float readingY = blockY + nameH;
-            int rx = nameEnd;
-            if (showReading)
+            int rx = textX;
+            if (showSwatch)
             {
                 // The swatch is centred on the reading line, nudged down 1 px.
                 float cy = readingY + (readingH - swatchH) / 2f + Px(1, scale);
@@ -134,7 +134,7 @@ internal static class OverlayRenderer
                 rx += swatch + gap;
             }
             // Without the battery glyph, a reading below the medium level takes its level colour.
-            Color readingColor = !showReading && d.Battery is int pct && pct < AppSettings.Current.MediumPercent
+            Color readingColor = !showSwatch && d.Battery is int pct && pct < AppSettings.Current.MediumPercent
                 ? DeviceIcons.ColorFor(pct)
                 : fg;
             using (var batteryBrush = new SolidBrush(readingColor))
@@ -149,7 +149,7 @@ internal static class OverlayRenderer
             }
             // Advances by the width measured in the first pass, so drawing stays in step with the
             // bitmap width.
-            x += pieces[k] + colGap;
+            x += columnWidths[k] + colGap;
         }
         return bmp;
     }

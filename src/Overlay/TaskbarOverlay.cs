@@ -70,18 +70,18 @@ internal sealed class TaskbarOverlay : IDisposable
         // The right limit is the tray's left edge when a tray handle exists, else the layout's
         // tray edge, else 88 DIPs from the bar's right end; a 1920-wide bar at scale 1 with
         // neither gives 1832.
-        int rebarRight = tb.TrayNotify != 0 ? tb.TrayNotifyRect.Left
+        int trayLeft = tb.TrayNotify != 0 ? tb.TrayNotifyRect.Left
                          : layout?.TrayLeft ?? (tb.Width - Px(88, tb.Scale));
-        int rebarLeft = rebarRight;
-        // Widgets left of the tray pull the left limit further left.
-        if (layout?.WidgetsLeft is { } wl && wl < rebarLeft) rebarLeft = wl;
-        rebarLeft -= gap;
+        int slotRight = trayLeft;
+        // Widgets left of the tray pull the right limit further left.
+        if (layout?.WidgetsLeft is { } wl && wl < slotRight) slotRight = wl;
+        slotRight -= gap;
 
         // The slot we own runs from where the running apps end to where the
         // tray begins.
         int tasksRight = layout?.TasksRight is { } tr ? tr + Px(8, tb.Scale) : 0;
         // room can be zero or negative, in which case only Lowest ends up drawn.
-        int room = rebarLeft - tasksRight;
+        int room = slotRight - tasksRight;
 
         // Draw the most we can, from Full down to Lowest.
         string key = $"11|{light}|{tb.Dpi}|{tb.Height}|{room}|{DevicesKey(devices)}";
@@ -103,9 +103,9 @@ internal sealed class TaskbarOverlay : IDisposable
             _renderedKey = key;
         }
 
-        // The current content's width right-aligns the window at rebarLeft.
-        int size = _window.CurrentSize.Width;
-        Place(tb, new Point(rebarLeft - size, 0));
+        // The current content's width right-aligns the window at slotRight.
+        int width = _window.CurrentSize.Width;
+        Place(tb, new Point(slotRight - width, 0));
     }
 
     private void UpdateWin10(TaskbarInfo tb, IReadOnlyList<BtDevice> devices, bool light)
@@ -137,11 +137,11 @@ internal sealed class TaskbarOverlay : IDisposable
             _renderedKey = key;
         }
 
-        int size = _window.CurrentSize.Width;
+        int width = _window.CurrentSize.Width;
         // Reserve runs every pass and recomputes from the rebar's current width.
-        _strip.Reserve(size);
+        _strip.Reserve(width);
         // Right-aligned inside the rebar, in the space the strip gave up.
-        Place(tb, new Point(rebar.Right - size, rebar.Top));
+        Place(tb, new Point(rebar.Right - width, rebar.Top));
     }
 
     private void Place(TaskbarInfo tb, Point target)
