@@ -297,10 +297,10 @@ internal sealed class DeviceListPopup : Forms.Form
 			g.DrawString(icon, iconFont, rowBrush, pad, y + Px(12), StringFormat.GenericTypographic);
 
 			int textX = pad + Px(32);
-			int barWidth = Px(44);
-			int valueWidth = Px(54);
+			int valueWidth = Px(44);
+			int barWidth = Px(54);
 			// At scale 1 with width 300: 300−44−12−44−54−10 gives 136.
-			int textWidth = width - textX - pad - barWidth - valueWidth - Px(10);
+			int textWidth = width - textX - pad - valueWidth - barWidth - Px(10);
 			g.DrawString(d.Name, nameFont, rowBrush,
 				new RectangleF(textX, y + Px(6), textWidth, Px(18)), noWrap);
 
@@ -309,15 +309,15 @@ internal sealed class DeviceListPopup : Forms.Form
 			if (!d.ShowAsConnected) meta.Add("not connected");
 			if (settings.IsHidden(d.Address)) meta.Add("hidden");
 			g.DrawString(string.Join(" · ", meta), subFont, subBrush,
-				new RectangleF(textX, y + Px(25), textWidth + valueWidth, Px(16)), noWrap);
+				new RectangleF(textX, y + Px(25), textWidth + barWidth, Px(16)), noWrap);
 
-			// The track is valueWidth wide and sits left of a barWidth-wide text column; at scale
+			// The track is barWidth wide and sits left of a valueWidth-wide text column; at scale
 			// 1 the track spans 190–244 and the text 244–288.
-			int barX = width - pad - barWidth - valueWidth;
+			int barX = width - pad - valueWidth - barWidth;
 			int barY = y + Px(13);
 			int barH = Px(6);
 			using (var trackBrush = new SolidBrush(track))
-				FillRounded(g, trackBrush, new RectangleF(barX, barY, valueWidth, barH), barH / 2f);
+				FillRounded(g, trackBrush, new RectangleF(barX, barY, barWidth, barH), barH / 2f);
 			// A null or zero reading leaves only the empty track.
 			if (d.Battery is int pct && pct > 0)
 			{
@@ -325,13 +325,13 @@ internal sealed class DeviceListPopup : Forms.Form
 				using var fillBrush = new SolidBrush(dim ? sub : fill);
 				// The fill is at least barH wide, so 5% (2.7 px at scale 1) still shows as a 6 px
 				// dot.
-				FillRounded(g, fillBrush, new RectangleF(barX, barY, Math.Max(barH, valueWidth * pct / 100f), barH), barH / 2f);
+				FillRounded(g, fillBrush, new RectangleF(barX, barY, Math.Max(barH, barWidth * pct / 100f), barH), barH / 2f);
 			}
 
 			using var valueFormat = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Far };
 			float valueY = y + Px(7);
 			g.DrawString(d.BatteryText, valueFont, rowBrush,
-				new RectangleF(width - pad - barWidth, valueY, barWidth, Px(20)), valueFormat);
+				new RectangleF(width - pad - valueWidth, valueY, valueWidth, Px(20)), valueFormat);
 			if (d.Charging)
 			{
 				// The bolt goes 13 units left of the right-aligned value, using the text's

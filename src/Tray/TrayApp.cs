@@ -464,8 +464,8 @@ internal sealed class TrayApp : ApplicationContext
         var all = _monitor.Devices;
         // Devices are split by connection only; a hidden device still appears among the connected
         // ones, greyed by DeviceItem.
-        var shown = all.Where(d => d.ShowAsConnected).ToList();
-        var hidden = all.Where(d => !d.ShowAsConnected).ToList();
+        var connected = all.Where(d => d.ShowAsConnected).ToList();
+        var remembered = all.Where(d => !d.ShowAsConnected).ToList();
 
         // LastRefresh is null until the first read finishes, so the placeholder says devices are
         // still being read rather than that there are none.
@@ -473,22 +473,22 @@ internal sealed class TrayApp : ApplicationContext
         {
             _menu.Items.Add(new ToolStripMenuItem("Reading devices…") { Enabled = false });
         }
-        else if (shown.Count == 0)
+        else if (connected.Count == 0)
         {
             _menu.Items.Add(new ToolStripMenuItem("No connected devices") { Enabled = false });
         }
 
-        foreach (var d in shown)
+        foreach (var d in connected)
         {
             _menu.Items.Add(DeviceItem(d, dim: false));
         }
 
         // Devices that are paired but not connected, with their last known level.
-        if (hidden.Count > 0)
+        if (remembered.Count > 0)
         {
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add(new ToolStripMenuItem("Not connected (last known)") { Enabled = false });
-            foreach (var d in hidden)
+            foreach (var d in remembered)
             {
                 _menu.Items.Add(DeviceItem(d, dim: true));
             }
