@@ -126,16 +126,16 @@ internal static class AulaReader
             // the next 1.3 s slot is reached.
             if (now >= start + seq * ResendMs)
             {
-                var rep = new byte[20];
-                rep[0] = ReportId;
-                rep[1] = cmd;
-                rep[2] = (byte)(seq & 1);   // alternates 0, 1 between resends
+                var request = new byte[20];
+                request[0] = ReportId;
+                request[1] = cmd;
+                request[2] = (byte)(seq & 1);   // alternates 0, 1 between resends
                 // The checksum is the low byte of bytes 0 to 18; with only bytes 0 to 2 set, 0x13
                 // + 0x4A + 1 gives 0x5E.
-                rep[19] = Sum(rep);
-                trace?.Invoke("> " + Convert.ToHexString(rep));
+                request[19] = Sum(request);
+                trace?.Invoke("> " + Convert.ToHexString(request));
                 // A failed write ends the exchange at once with null; it is not retried.
-                if (!dev.Write(rep)) return null;
+                if (!dev.Write(request)) return null;
                 seq++;
             }
 
@@ -154,11 +154,11 @@ internal static class AulaReader
 
             // Accept a reply with a nonzero payload that either checksums or has
             // the empty-reply shape.
-            int zeros = reply.AsSpan(4, 15).IndexOfAnyExcept((byte)0);
+            int firstNonZero = reply.AsSpan(4, 15).IndexOfAnyExcept((byte)0);
             bool checksummed = reply[19] == Sum(reply), empty = reply[19] == 0 && reply[2] == 1 && reply[3] == 0;
             // An all-zero payload is rejected even when its checksum matches, and reading
             // continues.
-            if (zeros >= 0 && (checksummed || empty)) return reply;
+            if (firstNonZero >= 0 && (checksummed || empty)) return reply;
         }
     }
 

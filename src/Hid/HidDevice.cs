@@ -119,11 +119,11 @@ internal sealed partial class HidDevice : IDisposable
         HidD_GetHidGuid(out Guid guid);
         foreach (string path in InterfacePaths(guid))
         {
-            string l = path.ToLowerInvariant();
+            string lowerPath = path.ToLowerInvariant();
             // The path is lowercased and each id is formatted as four lowercase hex digits, so
             // vendor id 0x46D is matched as "vid_046d". With no vendor ids, Any is false and
             // nothing is returned.
-            if (!vendorIds.Any(v => l.Contains($"vid_{v:x4}"))) continue;
+            if (!vendorIds.Any(v => lowerPath.Contains($"vid_{v:x4}"))) continue;
             using SafeFileHandle h = Open(path, 0);
             if (h.IsInvalid) continue;   // access denied etc.
             var info = Describe(h, path);

@@ -61,10 +61,10 @@ internal static class Installer
         var previous = InstalledVersion();
         if (!quiet)
         {
-            var ok = Ask(previous is null
+            var answer = Ask(previous is null
                 ? $"Install BlueBat {Crash.Version} for {Environment.UserName}?\n\nIt goes in {InstallDir}, with a Start menu shortcut. No admin rights are needed."
                 : $"Update BlueBat {previous} to {Crash.Version}?", MessageBoxButtons.OKCancel);
-            if (ok != DialogResult.OK) return 1;
+            if (answer != DialogResult.OK) return 1;
             startup = Ask("Start BlueBat when you sign in to Windows?\n\nYou can change this later from its menu.",
                 MessageBoxButtons.YesNo) == DialogResult.Yes;
         }
@@ -168,8 +168,8 @@ internal static class Installer
         var shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         try
         {
-            dynamic o = shell;
-            dynamic link = o.CreateShortcut(path);
+            dynamic wscript = shell;
+            dynamic link = wscript.CreateShortcut(path);
             link.TargetPath = target;
             link.WorkingDirectory = Path.GetDirectoryName(target);
             link.IconLocation = target + ",0";
