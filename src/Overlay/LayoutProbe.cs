@@ -128,10 +128,9 @@ internal sealed class LayoutProbe : IDisposable
             // element at 2000 gives 80.
             var left = (int)bounds.Left - rect.Left;
             var right = (int)bounds.Right - rect.Left;
-            var rawClass = current.ClassName ?? "";
-            var className = rawClass;
+            var className = current.ClassName ?? "";
             var id = current.AutomationId ?? "";
-            if (rawClass.StartsWith("SystemTray.", StringComparison.Ordinal))
+            if (className.StartsWith("SystemTray.", StringComparison.Ordinal))
             {
                 // The tray's left edge is the smallest left edge among all of its elements.
                 trayLeft = Math.Min(trayLeft ?? int.MaxValue, left);

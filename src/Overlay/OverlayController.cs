@@ -321,7 +321,7 @@ internal sealed class OverlayController : IDisposable
             _owner = owner;
             // The host window has no parent and exists only to receive broadcasts and shell-hook
             // messages.
-            CreateHandle(new CreateParams { Caption = "BlueBat host", ExStyle = 0x80 /* WS_EX_TOOLWINDOW */ });
+            CreateHandle(new CreateParams { Caption = "BlueBat host", ExStyle = Native.WS_EX_TOOLWINDOW });
             if (!Native.RegisterShellHookWindow(Handle)) Log.Write("RegisterShellHookWindow failed.");
         }
 

@@ -292,8 +292,7 @@ internal sealed class DeviceListPopup : Forms.Form
 		{
 			var settings = Settings.AppSettings.Current;
 			using var rowBrush = new SolidBrush(dim ? sub : fg);
-			char glyph = DeviceIcons.Glyph(d.Kind, d.IsUsbReceiver);
-			string icon = glyph.ToString();
+			string icon = DeviceIcons.Glyph(d.Kind, d.IsUsbReceiver).ToString();
 			g.DrawString(icon, iconFont, rowBrush, pad, y + Px(12), StringFormat.GenericTypographic);
 
 			int textX = pad + Px(32);
