@@ -70,9 +70,8 @@ internal sealed class TaskbarOverlay : IDisposable
         // The right limit is the tray's left edge when a tray handle exists, else the layout's
         // tray edge, else 88 DIPs from the bar's right end; a 1920-wide bar at scale 1 with
         // neither gives 1832.
-        int trayLeft = tb.TrayNotify != 0 ? tb.TrayNotifyRect.Left
-                         : layout?.TrayLeft ?? (tb.Width - Px(88, tb.Scale));
-        int slotRight = trayLeft;
+        int slotRight = tb.TrayNotify != 0 ? tb.TrayNotifyRect.Left
+                        : layout?.TrayLeft ?? (tb.Width - Px(88, tb.Scale));
         // Widgets left of the tray pull the right limit further left.
         if (layout?.WidgetsLeft is { } wl && wl < slotRight) slotRight = wl;
         slotRight -= gap;
