@@ -21,19 +21,20 @@ public class BluetoothTests
             @"node BTHENUM\DEV_001122AABBCC\7&1b&0&BLUETOOTHDEVICE_001122AABBCC | FriendlyName=Buds Pro | ClassOfDevice=0x240404 | Connected=1",
             @"node BTHLE\DEV_C0FFEE123456\7&3d&0&C0FFEE123456 | FriendlyName=Pulse Band | Connected=1 | Gatt=64",
             @"node BTHLE\DEV_DEADBEEF0001\7&4e&0&DEADBEEF0001 | FriendlyName=Old Mouse | ContainerCategory=Input.Mouse | Connected=0",
+            @"node BTHENUM\DEV_0A0B0C0D0E0F\7&5f&0&BLUETOOTHDEVICE_0A0B0C0D0E0F | FriendlyName=Travel Cans | Battery=8 | Connected=0",
         ]);
         Environment.SetEnvironmentVariable("BLUEBAT_DEVICES", file);
 
         var devices = await BatteryReader.ReadAsync(gattFallback: true);
 
-        Assert.Equal(["Buds Pro", "Pulse Band", "Old Mouse"], devices.Select(d => d.Name));
+        Assert.Equal(["Buds Pro", "Pulse Band", "Old Mouse", "Travel Cans"], devices.Select(d => d.Name));
         Assert.Equal(85, devices[0].Battery);
         Assert.Equal(DeviceKind.Headset, devices[0].Kind);
-        Assert.Null(devices[0].IsConnected);
+        Assert.True(devices[0].IsConnected);
         Assert.Equal(64, devices[1].Battery);
         Assert.Equal(false, devices[2].IsConnected);
         Assert.Equal(DeviceKind.Mouse, devices[2].Kind);
-    
+        Assert.False(devices[3].IsConnected);
     }
 
     [Fact]

@@ -1,8 +1,8 @@
 /*
  * Builds the device list in passes over shared Group objects, one per parsed radio address.
  * ReadNodes first fills the groups from present ConfigManager nodes. ReadConnectionStateAsync then
- * asks WinRT whether low-energy groups with a device node are connected. If asked, ReadAsync reads
- * a missing battery over GATT for the connected ones. Finally each kept group becomes a BtDevice,
+ * asks WinRT whether the groups with a device node are connected. If asked, ReadAsync reads
+ * a missing battery over GATT for connected LE ones. Finally each kept group becomes a BtDevice,
  * with its name and kind chosen by fallback, and connected devices sort first.
  */
 using System.Runtime.Versioning;
@@ -110,7 +110,7 @@ public static partial class BatteryReader
         // The connection state comes from the WinRT Bluetooth device objects.
         // A device without a known state is reported with a null connection.
         var connection = await ReadConnectionStateAsync(
-            groups.Values.Where(g => g.IsLowEnergy && g.HasDeviceNode),
+            groups.Values.Where(g => g.HasDeviceNode),
             ct).ConfigureAwait(false);
 
         // GATT is tried only for LE groups with a device node, no ConfigManager battery and a
@@ -141,8 +141,7 @@ public static partial class BatteryReader
             // the raw address.
             var name = group.DeviceNodeName ?? group.ServiceNodeName ?? group.Address;
             // Groups missing from the map keep a null state and are therefore shown as connected;
-            // this includes every group seen only under BTHENUM, since only LE groups were looked
-            // up.
+            // this includes every group without a device node, since those are not looked up.
             bool? linked = connection.TryGetValue(group.Address, out var connected)
                 ? connected
                 : null;
